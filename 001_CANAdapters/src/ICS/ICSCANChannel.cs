@@ -5,7 +5,6 @@
  * The filter fields are shared between that thread and SetFilter/ClearFilters under _FilterLock.
  * Dispose stops the loop before it closes and frees the device handle.
  */
-using icsNeoDll;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CANAdapters;
 using Microsoft.Win32;
-using CANAdapters.CANMessages;
-using CANAdapters.Exceptions;
 
 namespace CANAdapters.Kvaser
 {

@@ -1,6 +1,45 @@
 namespace CANAdapters.Kvaser
 {
     #region Enums
+    internal enum canStatus : int
+    {
+        canOK = 0,
+        canERR_PARAM = -1,
+        canERR_NOMSG = -2,
+        canERR_NOTFOUND = -3,
+        canERR_NOMEM = -4,
+        canERR_NOCHANNELS = -5,
+        canERR_TIMEOUT = -7,
+        canERR_NOTINITIALIZED = -8,
+        canERR_NOHANDLES = -9,
+        canERR_INVHANDLE = -10,
+        canERR_INIFILE = -11,
+        canERR_DRIVER = -12,
+        canERR_TXBUFOFL = -13,
+        canERR_HARDWARE = -15,
+        canERR_DYNALOAD = -16,
+        canERR_DYNALIB = -17,
+        canERR_DYNAINIT = -18,
+        canERR_NOT_SUPPORTED = -19,
+        canERR_DRIVERLOAD = -23,
+        canERR_DRIVERFAILED = -24,
+        canERR_NOCONFIGMGR = -25,
+        canERR_NOCARD = -26,
+        canERR_REGISTRY = -28,
+        canERR_LICENSE = -29,
+        canERR_INTERNAL = -30,
+        canERR_NO_ACCESS = -31,
+        canERR_NOT_IMPLEMENTED = -32,
+        canERR_DEVICE_FILE = -33,
+        canERR_HOST_FILE = -34,
+        canERR_DISK = -35,
+        canERR_CRC = -36,
+        canERR_CONFIG = -37,
+        canERR_MEMO_FAIL = -38,
+        canERR_SCRIPT_FAIL = -39,
+        canERR_SCRIPT_WRONG_VERSION = -40,
+    }
+
     internal enum canBitrate : int
     {
         canBITRATE_1M = -1,
