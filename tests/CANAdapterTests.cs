@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using CANAdapters;
 using Xunit;
@@ -30,6 +31,8 @@ namespace Tests
             return frames.TryTake(out frame, timeout) ? frame : null;
         }
 
+        public static IEnumerable<object[]> Types = Enum.GetValues(typeof(CANAdapterType)).Cast<object>().Select(x => new[] { x });
+
         // The two devices of each stand-in that share a bus (ICS lists each device's networks: HS of the first and of the second).
         static DeviceInfo[] Pair(CANAdapterType type)
         {
@@ -51,11 +54,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(CANAdapterType.Kvaser)]
-        [InlineData(CANAdapterType.ECOM)]
-        [InlineData(CANAdapterType.ICS)]
-        [InlineData(CANAdapterType.ETASOCI)]
-        [InlineData(CANAdapterType.RP1210)]
+        [MemberData(nameof(Types))]
         public void BothIdKindsReachTheOtherChannel(CANAdapterType type)
         {
             var pair = Pair(type);
@@ -83,11 +82,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(CANAdapterType.Kvaser)]
-        [InlineData(CANAdapterType.ECOM)]
-        [InlineData(CANAdapterType.ICS)]
-        [InlineData(CANAdapterType.ETASOCI)]
-        [InlineData(CANAdapterType.RP1210)]
+        [MemberData(nameof(Types))]
         public void SetFilterDropsRefusedAndClearFiltersPassesAll(CANAdapterType type)
         {
             var pair = Pair(type);
@@ -109,11 +104,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(CANAdapterType.Kvaser)]
-        [InlineData(CANAdapterType.ECOM)]
-        [InlineData(CANAdapterType.ICS)]
-        [InlineData(CANAdapterType.ETASOCI)]
-        [InlineData(CANAdapterType.RP1210)]
+        [MemberData(nameof(Types))]
         public void DisposeStopsReceivingAndCloses(CANAdapterType type)
         {
             var pair = Pair(type);

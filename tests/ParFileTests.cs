@@ -48,11 +48,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(CANAdapterType.Kvaser)]
-        [InlineData(CANAdapterType.ECOM)]
-        [InlineData(CANAdapterType.ICS)]
-        [InlineData(CANAdapterType.ETASOCI)]
-        [InlineData(CANAdapterType.RP1210)]
+        [MemberData(nameof(CANAdapterTests.Types), MemberType = typeof(CANAdapterTests))]
         public void ADeviceInfoSavedInSelectedInterfaceLoadsBackEqual(CANAdapterType type)
         {
             string path = Path.GetTempFileName();
