@@ -120,7 +120,7 @@ namespace Tests
 
             string bad = WritePackage("bad.pkg", Tuple.Create("first.cal", first, "CAL-B", StandInEcu.CVN(first) + 1));
             par = WritePar("F,program,B," + bad + ",out,programmed");
-            Assert.Equal("F,program,0006,,DM19 reports CAL-B;" + StandInEcu.CVN(first).ToString("X8") + " after first.cal, expected CAL-B;" + (StandInEcu.CVN(first) + 1).ToString("X8"),
+            Assert.Equal("F,program,0006,,\"DM19 reports CAL-B;" + StandInEcu.CVN(first).ToString("X8") + " after first.cal, expected CAL-B;" + (StandInEcu.CVN(first) + 1).ToString("X8") + "\"",
                 Run(new Model(new[] { par }), false).Last());
             Assert.Equal(first, _Ecu.Image);
         }

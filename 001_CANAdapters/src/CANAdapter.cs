@@ -66,8 +66,7 @@ namespace CANAdapters
 
         public static ICANChannel CreateCANChannel(DeviceInfo info, int baud, int responsiveness = 40)
         {
-            DeviceInfo match = FindAvailableDevices(info.Type).First();
-            if (Convert.ToString(match).Equals(Convert.ToString(info)) == false)
+            if (FindAvailableDevices(info.Type).Any(match => Convert.ToString(match).Equals(Convert.ToString(info))) == false)
                 throw new Exception("CAN Interface not found.");
 
             switch (info.Type)

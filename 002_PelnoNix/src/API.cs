@@ -186,7 +186,7 @@ namespace PelnoNix
             string CALIBRATIONID = ECSOFT.CalName;
             string CVN = null;
             string SerialNumber = ECCI.Serial;
-            string VINNUMBER = ECCI.Serial;
+            string VINNUMBER = null;
             string MANIFACTURE = ECCI.Make;
             bool Cerrors = false;
             string Veps = "";
@@ -316,7 +316,7 @@ namespace PelnoNix
             prog.previous_calid = pcal;
             prog.new_calid = CALIBRATIONID;
             prog.new_cvn = CVN;
-            prog.previous_veps = PrevVeps;
+            prog.previous_veps = pveps;
             prog.new_veps = PrevVeps;
             prog.manufacturer = MANIFACTURE;
             prog.ecu_type = "MT88";
@@ -370,7 +370,7 @@ namespace PelnoNix
         }
         public async Task<String> Dialouge(string CALIBRATIONID, string VINNUMBER, string ENGINESERIAL, string MANIFACTURE, string CVN, string PrevVeps, int BeforeAfter)
         {
-            if (CALIBRATIONID == null)
+            if (CALIBRATIONID == null && ENGINESERIAL == null)
             {
                 return null;
             }
@@ -464,6 +464,8 @@ namespace PelnoNix
                         updateselect.AvalibleID.Content = "Avalible Cal ID: " + CalName;
                         updateselect.VEPSAvalible.Content = "Replace VEPS with Last Known Values?\n (Not Normally Selected)";//flash the last known veps
                         updateselect.VEPSAvalible.IsEnabled = vepsbool;
+                        CalPath = null;//only a click on Update in this window sets what to flash
+                        VEPSpath = null;
                         var tcs = new TaskCompletionSource<bool>();
                         updateselect.Closed += (o, e) => { tcs.SetResult(true); }; // Called when user closes the window
                         updateselect.Show();

@@ -43,24 +43,32 @@ namespace TORSATOR
 		public PackageFile(string path)
 		{
 			_Package = new Package(path);
-			XmlDocument doc = new XmlDocument();
-			using (Stream contentsStream = _Package.GetStream("contents.xml"))
+			try
 			{
-				doc.Load(contentsStream);
-			}
-
-			Timestamp = DateTime.Parse(doc.SelectSingleNode("EOLXML/@Timestamp").Value);
-
-			XmlSerializer xs = new XmlSerializer(typeof(PackageItem));
-			StringReader sr;
-			PackageItem pi;
-			foreach (XmlNode node in doc.SelectNodes("/EOLXML/Item"))
-			{
-				using (sr = new StringReader(node.OuterXml))
+				XmlDocument doc = new XmlDocument();
+				using (Stream contentsStream = _Package.GetStream("contents.xml"))
 				{
-					pi = (PackageItem)xs.Deserialize(sr);
-					Items.Add(pi.Id, pi);
+					doc.Load(contentsStream);
 				}
+
+				Timestamp = DateTime.Parse(doc.SelectSingleNode("EOLXML/@Timestamp").Value);
+
+				XmlSerializer xs = new XmlSerializer(typeof(PackageItem));
+				StringReader sr;
+				PackageItem pi;
+				foreach (XmlNode node in doc.SelectNodes("/EOLXML/Item"))
+				{
+					using (sr = new StringReader(node.OuterXml))
+					{
+						pi = (PackageItem)xs.Deserialize(sr);
+						Items.Add(pi.Id, pi);
+					}
+				}
+			}
+			catch
+			{
+				Dispose();
+				throw;
 			}
 		}
 		public Stream GetCalFile(PackageItem item)

@@ -166,12 +166,19 @@ namespace TORSATOR
 
 					writer.WriteLine("{0},{1},{2},{3},{4}",
 						entry.FileRecord ? "F" : "P",
-						entry.VendorName,
+						Field(entry.VendorName),
 						((int)entry.ErrorType).ToString("D4"),
-						entry.ErrorType == ParameterError.NoError ? entry.Value : "",
-						description);
+						Field(entry.ErrorType == ParameterError.NoError ? entry.Value : ""),
+						Field(description));
 				}
 			}
+		}
+		/// <summary>
+		/// A field that holds a comma is quoted, as the par file allows.
+		/// </summary>
+		private static string Field(string value)
+		{
+			return value != null && value.Contains(",") ? "\"" + value + "\"" : value;
 		}
 	}
 }

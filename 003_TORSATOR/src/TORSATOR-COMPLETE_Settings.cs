@@ -31,7 +31,7 @@ namespace TORSATOR
 				using (StreamWriter SW = new StreamWriter(FS, Encoding.ASCII))
 				{
 					XmlSerializer XS = new XmlSerializer(typeof(SelectedInterface));
-					XS.Serialize(FS, this);
+					XS.Serialize(SW, this);
 				}
 			}
 		}

@@ -9,11 +9,17 @@ namespace CANAdapters.ECOM
             var devices = new List<ECOMDeviceInfo>();
             var deviceSearch = ecommlib.StartDeviceSearch(ecommlib.SearchType.FIND_ALL);
             ecommlib.DeviceInfo info;
-            while (ecommlib.FindNextDevice(deviceSearch, out info))
+            try
             {
-                devices.Add(new ECOMDeviceInfo(info.SerialNumber));
+                while (ecommlib.FindNextDevice(deviceSearch, out info))
+                {
+                    devices.Add(new ECOMDeviceInfo(info.SerialNumber));
+                }
             }
-            ecommlib.CloseDeviceSearch(deviceSearch);
+            finally
+            {
+                ecommlib.CloseDeviceSearch(deviceSearch);
+            }
             return devices;
         }
     }

@@ -171,9 +171,9 @@ public struct ErrorMessage {
 public struct DeviceInfo
 {
     [FieldOffset(0x0)] public UInt32 SerialNumber;		//the adapters serial number
-    [FieldOffset(0x4)] public bool CANOpen;             //set to true if opened for CAN messages
-    [FieldOffset(0x5)] public bool SEROpen;             //set to true if opened for serial comms
-    [FieldOffset(0x7)] public bool SyncCANTx;				//device is opened synchronously for the CAN message transmit
+    [FieldOffset(0x4)] [MarshalAs(UnmanagedType.U1)] public bool CANOpen;             //set to true if opened for CAN messages
+    [FieldOffset(0x5)] [MarshalAs(UnmanagedType.U1)] public bool SEROpen;             //set to true if opened for serial comms
+    [FieldOffset(0x7)] [MarshalAs(UnmanagedType.U1)] public bool SyncCANTx;				//device is opened synchronously for the CAN message transmit
     [FieldOffset(0x8)] public UInt32 DeviceHandle;			//use the handle to open two channels: one synchronous for sending and one asynchronous for receive
 }
 [UnmanagedFunctionPointer(CallingConvention.StdCall)]

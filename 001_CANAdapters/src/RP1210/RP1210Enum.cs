@@ -146,7 +146,7 @@ namespace CANAdapters.RP1210
         SetBroadcastForISO15765 = 33,
         SetISO15765FlowControl = 34,
         ClearISO15765FlowControl = 35,
-        SetJ1939Baud = 38,
+        SetJ1939Baud = 37,
         SetBlockTimeout = 215,
         SetJ1708Baud = 305,
         FlushTxRxBuffers = 39,

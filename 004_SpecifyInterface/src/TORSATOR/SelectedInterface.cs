@@ -28,7 +28,7 @@ namespace TORSATOR
             using (StreamWriter s = new StreamWriter(f, Encoding.ASCII))
             {
                 XmlSerializer o = new XmlSerializer(typeof(SelectedInterface));
-                o.Serialize(f, this);
+                o.Serialize(s, this);
             }
         }
 
