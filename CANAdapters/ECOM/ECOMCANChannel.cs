@@ -213,7 +213,7 @@ namespace CANAdapters.ECOM
             {
                 ecommlib.SFFMessage msg = new ecommlib.SFFMessage();
                 // The ID is passed through unmasked. No 11-bit limit is applied here.
-                msg.ID = (uint)id;
+                msg.ID = id;
                 for (int i = 0; i < data.Length && i < 8; i++)
                 {
                     msg.Data[i] = data[i];

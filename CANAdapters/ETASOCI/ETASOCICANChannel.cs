@@ -137,7 +137,7 @@ namespace CANAdapters.ETASOCI
                     }
                     // Bit 0 of the frame's flags is passed to handlers as the extended-identifier
                     // flag.
-                    MessageRecieved(msg.data.rxMessage.frameID, (((ushort)msg.data.rxMessage.flags & 0x1) != 0), tmp);
+                    MessageRecieved(msg.data.rxMessage.frameID, (msg.data.rxMessage.flags & OCDProxy.OCI_CANMsgFlag.OCI_CAN_MSG_FLAG_EXTENDED) != 0, tmp);
                 }
             }
         }

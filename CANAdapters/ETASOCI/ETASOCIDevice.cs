@@ -87,26 +87,16 @@ namespace CANAdapters.ETASOCI
             IntPtr moduleHandle = WinAPI.LoadLibraryEx(Path.Combine((string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\ETAS\\BOA\\2", "Path", ""), "dll-ocdProxy.dll"), 0, WinAPI.LoadLibraryExFlags.LOAD_WITH_ALTERED_SEARCH_PATH);
             if (moduleHandle == IntPtr.Zero)
                 throw new Exception("Failed to load external driver library.");
-            IntPtr procAddress1 = WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANControllerVersion");
-            OCDProxy._OCI_CreateCANControllerVersion = (OCDProxy.OCI_CreateCANControllerVersionFn) Marshal.GetDelegateForFunctionPointer(procAddress1, typeof (OCDProxy.OCI_CreateCANControllerVersionFn));
-            IntPtr procAddress2 = WinAPI.GetProcAddress(moduleHandle, "OCI_OpenCANController");
-            OCDProxy._OCI_OpenCANController = (OCDProxy.OCI_OpenCANControllerFn) Marshal.GetDelegateForFunctionPointer(procAddress2, typeof (OCDProxy.OCI_OpenCANControllerFn));
-            IntPtr procAddress3 = WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANTxQueue");
-            OCDProxy._OCI_CreateCANTxQueue = (OCDProxy.OCI_CreateCANTxQueueFn) Marshal.GetDelegateForFunctionPointer(procAddress3, typeof (OCDProxy.OCI_CreateCANTxQueueFn));
-            IntPtr procAddress4 = WinAPI.GetProcAddress(moduleHandle, "OCI_WriteCANData");
-            OCDProxy._OCI_WriteCANData = (OCDProxy.OCI_WriteCANDataFn) Marshal.GetDelegateForFunctionPointer(procAddress4, typeof (OCDProxy.OCI_WriteCANDataFn));
-            IntPtr procAddress5 = WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANRxQueue");
-            OCDProxy._OCI_CreateCANRxQueue = (OCDProxy.OCI_CreateCANRxQueueFn) Marshal.GetDelegateForFunctionPointer(procAddress5, typeof (OCDProxy.OCI_CreateCANRxQueueFn));
-            IntPtr procAddress6 = WinAPI.GetProcAddress(moduleHandle, "OCI_AddCANFrameFilter");
-            OCDProxy._OCI_AddCANFrameFilter = (OCDProxy.OCI_AddCANFrameFilterFn) Marshal.GetDelegateForFunctionPointer(procAddress6, typeof (OCDProxy.OCI_AddCANFrameFilterFn));
-            IntPtr procAddress7 = WinAPI.GetProcAddress(moduleHandle, "OCI_DestroyCANRxQueue");
-            OCDProxy._OCI_DestroyCANRxQueue = (OCDProxy.OCI_DestroyCANRxQueueFn) Marshal.GetDelegateForFunctionPointer(procAddress7, typeof (OCDProxy.OCI_DestroyCANRxQueueFn));
-            IntPtr procAddress8 = WinAPI.GetProcAddress(moduleHandle, "OCI_DestroyCANController");
-            OCDProxy._OCI_DestroyCANController = (OCDProxy.OCI_DestroyCANControllerFn) Marshal.GetDelegateForFunctionPointer(procAddress8, typeof (OCDProxy.OCI_DestroyCANControllerFn));
-            IntPtr procAddress9 = WinAPI.GetProcAddress(moduleHandle, "OCI_GetError");
-            OCDProxy._OCI_GetError = (OCDProxy.OCI_GetErrorFn) Marshal.GetDelegateForFunctionPointer(procAddress9, typeof (OCDProxy.OCI_GetErrorFn));
-            IntPtr procAddress10 = WinAPI.GetProcAddress(moduleHandle, "OCI_RemoveCANFrameFilter");
-            OCDProxy._OCI_RemoveCANFrameFilter = (OCDProxy.OCI_RemoveCANFrameFilterFn) Marshal.GetDelegateForFunctionPointer(procAddress10, typeof (OCDProxy.OCI_RemoveCANFrameFilterFn));
+            OCDProxy._OCI_CreateCANControllerVersion = (OCDProxy.OCI_CreateCANControllerVersionFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANControllerVersion"), typeof (OCDProxy.OCI_CreateCANControllerVersionFn));
+            OCDProxy._OCI_OpenCANController = (OCDProxy.OCI_OpenCANControllerFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_OpenCANController"), typeof (OCDProxy.OCI_OpenCANControllerFn));
+            OCDProxy._OCI_CreateCANTxQueue = (OCDProxy.OCI_CreateCANTxQueueFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANTxQueue"), typeof (OCDProxy.OCI_CreateCANTxQueueFn));
+            OCDProxy._OCI_WriteCANData = (OCDProxy.OCI_WriteCANDataFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_WriteCANData"), typeof (OCDProxy.OCI_WriteCANDataFn));
+            OCDProxy._OCI_CreateCANRxQueue = (OCDProxy.OCI_CreateCANRxQueueFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_CreateCANRxQueue"), typeof (OCDProxy.OCI_CreateCANRxQueueFn));
+            OCDProxy._OCI_AddCANFrameFilter = (OCDProxy.OCI_AddCANFrameFilterFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_AddCANFrameFilter"), typeof (OCDProxy.OCI_AddCANFrameFilterFn));
+            OCDProxy._OCI_DestroyCANRxQueue = (OCDProxy.OCI_DestroyCANRxQueueFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_DestroyCANRxQueue"), typeof (OCDProxy.OCI_DestroyCANRxQueueFn));
+            OCDProxy._OCI_DestroyCANController = (OCDProxy.OCI_DestroyCANControllerFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_DestroyCANController"), typeof (OCDProxy.OCI_DestroyCANControllerFn));
+            OCDProxy._OCI_GetError = (OCDProxy.OCI_GetErrorFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_GetError"), typeof (OCDProxy.OCI_GetErrorFn));
+            OCDProxy._OCI_RemoveCANFrameFilter = (OCDProxy.OCI_RemoveCANFrameFilterFn) Marshal.GetDelegateForFunctionPointer(WinAPI.GetProcAddress(moduleHandle, "OCI_RemoveCANFrameFilter"), typeof (OCDProxy.OCI_RemoveCANFrameFilterFn));
             OCDProxy._Loaded = true;
         }
 
@@ -512,7 +502,7 @@ namespace CANAdapters.ETASOCI
             CSIBind.CSI_Tree structure = (CSIBind.CSI_Tree) Marshal.PtrToStructure(acquired, typeof (CSIBind.CSI_Tree));
             List<string> stringList = ETASOCIDevice.FindCANNode(structure, "ETAS:/");
             CSIBind.CSI_DestroyProtocolTree(acquired);
-            return stringList.Select((Func<string, ETASOCIDeviceInfo>) (x => new ETASOCIDeviceInfo(x)));
+            return stringList.Select(x => new ETASOCIDeviceInfo(x));
         }
 
         private static List<string> FindCANNode(CSIBind.CSI_Tree tree, string prefix)

@@ -131,7 +131,7 @@ namespace CANAdapters.ICS
         {
             var msg = new icsSpyMessage[1];
             // A standard frame gets a status field of 0.
-            msg[0].StatusBitField = (eDATA_STATUS_BITFIELD_1)(extendedId ? eDATA_STATUS_BITFIELD_1.SPY_STATUS_XTD_FRAME : 0);
+            msg[0].StatusBitField = extendedId ? eDATA_STATUS_BITFIELD_1.SPY_STATUS_XTD_FRAME : 0;
             msg[0].NetworkID = this._Network;
             msg[0].Protocol = ePROTOCOL.SPY_PROTOCOL_CAN;
             msg[0].NumberBytesHeader = 3;
