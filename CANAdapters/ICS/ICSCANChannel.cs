@@ -90,7 +90,7 @@ namespace CANAdapters.ICS
                             {
                                 // The payload is copied out because the next poll overwrites Msgs.
                                 var dat = new byte[Msgs[i].NumberBytesData];
-                                fixed (byte* fixedbuff = &Msgs[i].Data.FixedElementField)
+                                fixed (byte* fixedbuff = Msgs[i].Data)
                                 {
                                     for (int d = 0; d < dat.Length; d++)
                                     {
@@ -137,7 +137,7 @@ namespace CANAdapters.ICS
             msg[0].NumberBytesHeader = 3;
             msg[0].DescriptionID = 0;
             msg[0].ArbIDOrHeader = (int)id;
-            fixed (byte* fixedbuff = &msg[0].Data.FixedElementField)
+            fixed (byte* fixedbuff = msg[0].Data)
             {
                 byte x = 0;
                 // Only the first 8 bytes are sent. NumberBytesData records how many were copied.

@@ -65,7 +65,7 @@ namespace CANAdapters.ICS
     /// Original message struct from neoVI DLL
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct icsSpyMessage
+    public unsafe struct icsSpyMessage
     {
         public eDATA_STATUS_BITFIELD_1 StatusBitField;
         public eDATA_STATUS_BITFIELD_2 StatusBitField2;
@@ -87,7 +87,7 @@ namespace CANAdapters.ICS
         public Int16 DescriptionID;
 
         public int ArbIDOrHeader;
-        public fixedData Data;
+        public fixed byte Data[8];
 
         // neoVI with 64 bit timestamp and extendec data
         public eDATA_STATUS_BITFIELD_3 StatusBitField3;
@@ -95,13 +95,5 @@ namespace CANAdapters.ICS
         public System.IntPtr iExtraDataPtr;
 
         public byte MiscData;
-
-        [StructLayout(LayoutKind.Sequential, Size = 8)]
-        public unsafe struct fixedData
-        {
-            public byte FixedElementField;
-        }
-
-
     }
 }
