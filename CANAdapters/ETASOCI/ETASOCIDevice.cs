@@ -497,24 +497,24 @@ namespace CANAdapters.ETASOCI
     {
         public static IEnumerable<ETASOCIDeviceInfo> FindAvailableDevices()
         {
-            IntPtr acquired;
-            CSIBind.CSI_CreateProtocolTree("ETAS://USB", new CSIBind.CSI_NodeRange(CSIBind.CSI_NodeType.CSI_NODE_MIN_PHYSICAL_NODE, CSIBind.CSI_NodeType.CSI_NODE_MAX_PHYSICAL_NODE), out acquired);
-            CSIBind.CSI_Tree structure = (CSIBind.CSI_Tree) Marshal.PtrToStructure(acquired, typeof (CSIBind.CSI_Tree));
-            List<string> stringList = ETASOCIDevice.FindCANNode(structure, "ETAS:/");
-            CSIBind.CSI_DestroyProtocolTree(acquired);
-            return stringList.Select(x => new ETASOCIDeviceInfo(x));
+            IntPtr treeHandle;
+            CSIBind.CSI_CreateProtocolTree("ETAS://USB", new CSIBind.CSI_NodeRange(CSIBind.CSI_NodeType.CSI_NODE_MIN_PHYSICAL_NODE, CSIBind.CSI_NodeType.CSI_NODE_MAX_PHYSICAL_NODE), out treeHandle);
+            CSIBind.CSI_Tree tree = (CSIBind.CSI_Tree) Marshal.PtrToStructure(treeHandle, typeof (CSIBind.CSI_Tree));
+            List<string> uris = ETASOCIDevice.FindCANNode(tree, "ETAS:/");
+            CSIBind.CSI_DestroyProtocolTree(treeHandle);
+            return uris.Select(x => new ETASOCIDeviceInfo(x));
         }
 
         private static List<string> FindCANNode(CSIBind.CSI_Tree tree, string prefix)
         {
-            List<string> stringList = new List<string>();
+            List<string> uris = new List<string>();
             if (tree.item.uriName.StartsWith("CAN:"))
-                stringList.Add(prefix + "/" + tree.item.uriName);
+                uris.Add(prefix + "/" + tree.item.uriName);
             if (tree.hasChild)
-                stringList.AddRange(ETASOCIDevice.FindCANNode(tree.child, prefix + "/" + tree.item.uriName));
+                uris.AddRange(ETASOCIDevice.FindCANNode(tree.child, prefix + "/" + tree.item.uriName));
             if (tree.hasSibling)
-                stringList.AddRange(ETASOCIDevice.FindCANNode(tree.sibling, prefix));
-            return stringList;
+                uris.AddRange(ETASOCIDevice.FindCANNode(tree.sibling, prefix));
+            return uris;
         }
     }
 }

@@ -75,18 +75,18 @@ namespace CANAdapters.ICS
                         {
                             // The extended-frame status bit decides which filter pair applies.
                             var ext = (Msgs[i].StatusBitField & eDATA_STATUS_BITFIELD_1.SPY_STATUS_XTD_FRAME) == eDATA_STATUS_BITFIELD_1.SPY_STATUS_XTD_FRAME;                            
-                            var extM = default(uint);
-                            var extV = default(uint);
+                            var mask = default(uint);
+                            var value = default(uint);
                             lock(_FilterLock)
                             {
-                                extM = ext ? _ExtMask : _StdMask;
-                                extV = ext ? _ExtValue : _StdValue;
+                                mask = ext ? _ExtMask : _StdMask;
+                                value = ext ? _ExtValue : _StdValue;
                             }
 
                             // Example: with mask 0x7F0 and value 0x120, id 0x123 gives 0x123 &
                             // 0x7F0 = 0x120, which equals 0x7F0 & 0x120, so it passes. Id 0x133
                             // gives 0x130 and is dropped.
-                            if ((Msgs[i].ArbIDOrHeader & extM) == (extM & extV))
+                            if ((Msgs[i].ArbIDOrHeader & mask) == (mask & value))
                             {
                                 // The payload is copied out because the next poll overwrites Msgs.
                                 var dat = new byte[Msgs[i].NumberBytesData];

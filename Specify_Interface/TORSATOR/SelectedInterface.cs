@@ -27,8 +27,8 @@ namespace TORSATOR
             using (FileStream f = new FileStream(filename, FileMode.Create, FileAccess.Write))
             using (StreamWriter s = new StreamWriter(f, Encoding.ASCII))
             {
-                XmlSerializer o = new XmlSerializer(typeof(SelectedInterface));
-                o.Serialize(s, this);
+                XmlSerializer serializer = new XmlSerializer(typeof(SelectedInterface));
+                serializer.Serialize(s, this);
             }
         }
 
@@ -36,8 +36,8 @@ namespace TORSATOR
         {
             using (FileStream f = File.OpenRead(filename))
             {
-                XmlSerializer o = new XmlSerializer(typeof(SelectedInterface));
-                return (SelectedInterface)o.Deserialize(f);
+                XmlSerializer serializer = new XmlSerializer(typeof(SelectedInterface));
+                return (SelectedInterface)serializer.Deserialize(f);
             }
         }
     }
